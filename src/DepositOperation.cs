@@ -227,7 +227,7 @@ namespace LocalCraftFromStoragePrime
                 || item.m_shared.m_questItem
                 || InventoryKeepRules.KeepsRow(item.m_gridPos.y, _source.GetHeight(), Settings.KeepInventoryRows);
             if (!_identities.TryGetValue(item, out var identity)) identity = PrepareIdentity(item);
-            var decision = _policy.Decide(identity, protectedItem);
+            var decision = _policy.Decide(identity, protectedItem, null);
             var itemName = identity.Prefab ?? identity.Key;
             if ((Plugin.DebugLogging?.Value ?? false) || StorageTrace.Enabled)
             {

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Reflection.Emit;
 using HarmonyLib;
+using TMPro;
 using UnityEngine;
 using CodeInstruction = HarmonyLib.CodeInstruction;
 
@@ -56,7 +58,7 @@ internal static class CraftActionPreflightPatch {
 [HarmonyPatch(typeof(InventoryGui), nameof(InventoryGui.SetupRequirementList), typeof(int), typeof(Player), typeof(bool), typeof(int))]
 internal static class RecipeRequirementListDisplayPatch {
   private static void Prefix(Player player, bool allowedQuality, ref MaterialLinkScope? __state) => __state = allowedQuality
-    ? MaterialLinkContextFactory.EnterSelectedRecipe(player, LinkMode.RequirementDisplay, "Recipe requirement list display", inspectContainer: true)
+    ? MaterialLinkContextFactory.EnterSelectedRecipe(player, LinkMode.RequirementDisplay, "Recipe requirement list display", recipeDisplayList: true)
     : MaterialLinkScope.Enter(null, false);
   private static void Postfix(MaterialLinkScope? __state) => __state?.Dispose();
   private static Exception? Finalizer(Exception? __exception, MaterialLinkScope? __state) { __state?.Dispose(); return __exception; }
@@ -69,7 +71,7 @@ internal static class RecipeRequirementDisplayPatch {
     catch (Exception exception) { Plugin.Debug($"Could not prepare material quantity: {exception.GetType().Name}: {exception.Message}"); }
     if (craft) {
       if (MaterialLinkScope.IsCurrentRecipeDisplayList(player)) return;
-      __state.LinkScope = MaterialLinkContextFactory.EnterSelectedRecipe(player, LinkMode.RequirementDisplay, "Recipe requirement display", inspectContainer: false);
+      __state.LinkScope = MaterialLinkContextFactory.EnterSelectedRecipe(player, LinkMode.RequirementDisplay, "Recipe requirement display", recipeDisplayList: false);
     } else { __state.LinkScope = MaterialLinkScope.Enter(null, false); }
   }
 

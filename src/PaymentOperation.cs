@@ -103,7 +103,7 @@ abstract internal class PaymentOperation : StorageOperation
                         Context.Station))
                 .ToList();
             IReadOnlyList<MaterialAmount> shortfalls;
-            using (MaterialLinkScope.Enter())
+            using (MaterialLinkScope.Enter(null))
                 shortfalls = StorageRules.CalculateShortfalls(
                 Required,
                 key => Player.GetInventory().CountItems(key.Name, key.Quality));
@@ -163,7 +163,7 @@ abstract internal class PaymentOperation : StorageOperation
             .ToList();
         IReadOnlyList<MaterialAmount> required = StorageRules.CalculateShortfalls(Required,
             _ => 0);
-        using (MaterialLinkScope.Enter())
+        using (MaterialLinkScope.Enter(null))
         {
             var steps = StorageRules.PlanWithdrawals(
                 required,

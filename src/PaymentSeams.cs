@@ -114,3 +114,58 @@ internal static class PaymentMessages {
     _ => "Storage is currently unavailable."
   };
 }
+
+/// <summary>The transpilers that put the storage payment into the game's craft and placement paths.</summary>
+internal static class PaymentSeams {
+  internal static IEnumerable<CodeInstruction> Craft(IEnumerable<CodeInstruction> instructions, ILGenerator generator) {
+    var code = new List<CodeInstruction>(instructions);
+    var check = AccessTools.Method(typeof(Player), nameof(Player.HaveRequirements), new[] { typeof(Recipe), typeof(bool), typeof(int), typeof(int) });
+    InsertOnPassedPath(code, generator, Single(code, i => i.Calls(check), "InventoryGui.DoCrafting: Player.HaveRequirements call"), "InventoryGui.DoCrafting",
+      new[] { new CodeInstruction(OpCodes.Call, AccessTools.Method(typeof(PaymentAction), nameof(PaymentAction.DebitCraft))) });
+    return code;
+  }
+
+  internal static IEnumerable<CodeInstruction> Build(IEnumerable<CodeInstruction> instructions, ILGenerator generator) {
+    var code = new List<CodeInstruction>(instructions);
+    var status = AccessTools.Field(typeof(Player), nameof(Player.m_placementStatus));
+    int load = code.FindIndex(i => i.LoadsField(status));
+    if (load < 0) throw new InvalidOperationException("Player.TryPlacePiece: m_placementStatus check not found.");
+    InsertOnPassedPath(code, generator, load, "Player.TryPlacePiece",
+      new[] { new CodeInstruction(OpCodes.Ldarg_0), new CodeInstruction(OpCodes.Ldarg_1),
+        new CodeInstruction(OpCodes.Call, AccessTools.Method(typeof(PaymentAction), nameof(PaymentAction.CheckPlacement))) },
+      new CodeInstruction(OpCodes.Ldc_I4_0));
+    return code;
+  }
+
+  internal static IEnumerable<CodeInstruction> CommitPlacementOutput(IEnumerable<CodeInstruction> instructions) {
+    var code = new List<CodeInstruction>(instructions);
+    int call = Single(code, i => i.opcode == OpCodes.Call && i.operand is System.Reflection.MethodInfo m && m.Name == nameof(UnityEngine.Object.Instantiate)
+      && m.DeclaringType == typeof(UnityEngine.Object) && m.IsGenericMethod && m.GetGenericArguments()[0] == typeof(GameObject)
+      && m.GetParameters().Length == 3 && m.GetParameters()[1].ParameterType == typeof(Vector3), "Player.PlacePiece: Object.Instantiate<GameObject>(original, position, rotation) call");
+    code[call].operand = AccessTools.Method(typeof(PaymentAction), nameof(PaymentAction.InstantiatePiece));
+    return code;
+  }
+
+  private static int Single(List<CodeInstruction> code, Predicate<CodeInstruction> match, string anchor) {
+    int first = code.FindIndex(match);
+    if (first < 0 || code.FindIndex(first + 1, match) >= 0) throw new InvalidOperationException($"{anchor}: expected exactly one, found {code.FindAll(match).Count}.");
+    return first;
+  }
+
+  // At the target of the first conditional branch after `from` (where the passed path goes on):
+  // `gate; brtrue go; onFail; ret; go:` with the target's labels and blocks on the gate's first instruction.
+  private static void InsertOnPassedPath(List<CodeInstruction> code, ILGenerator generator, int from, string method, CodeInstruction[] gate, params CodeInstruction[] onFail) {
+    int branch = code.FindIndex(from + 1, i => i.opcode.FlowControl == FlowControl.Cond_Branch);
+    if (branch < 0 || code[branch].operand is not Label passed) throw new InvalidOperationException($"{method}: no branch to the passed path.");
+    int target = code.FindIndex(i => i.labels.Contains(passed));
+    if (target < 0) throw new InvalidOperationException($"{method}: branch target not found.");
+    var go = generator.DefineLabel();
+    var inserted = new List<CodeInstruction>(gate) { new CodeInstruction(OpCodes.Brtrue, go) };
+    inserted.AddRange(onFail);
+    inserted.Add(new CodeInstruction(OpCodes.Ret));
+    code[target].MoveLabelsTo(inserted[0]);
+    code[target].MoveBlocksTo(inserted[0]);
+    code[target].labels.Add(go);
+    code.InsertRange(target, inserted);
+  }
+}

@@ -55,7 +55,7 @@ internal static class PaymentPreflight
         int multiplier)
     {
         StoragePayment payment;
-        using (MaterialLinkScope.Enter())
+        using (MaterialLinkScope.Enter(null))
             payment = CreatePayment(context, requirements, qualityLevel, -1, multiplier);
         if (payment == null)
             return true;
@@ -75,7 +75,7 @@ internal static class PaymentPreflight
                 inventories.Add(new ContainerMaterialSource(inventory, Plugin.Settings));
         }
 
-        using var _ = MaterialLinkScope.Enter();
+        using var _ = MaterialLinkScope.Enter(null);
         return StorageRules.CanCoverShortfalls(
             payment.Materials,
             inventories.Count,

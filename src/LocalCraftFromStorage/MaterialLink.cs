@@ -109,15 +109,15 @@ namespace LocalCraftFromStoragePrime;
             switch (mode)
             {
                 case LinkMode.RequirementCheck:
-                    return IsActionScope(ambient) ? CraftPathKind.CraftRevalidation : CraftPathKind.Unknown;
+                    return IsActionScope(ambient) ? CraftPathKind.RecipeCheckNested : CraftPathKind.Unknown;
                 case LinkMode.RequirementDisplay:
                     return CraftPathKind.RecipeDisplay;
                 case LinkMode.BuildRequirement:
-                    return IsActionScope(ambient) ? CraftPathKind.BuildRevalidation : CraftPathKind.BuildAvailability;
+                    return IsActionScope(ambient) ? CraftPathKind.BuildRequirementNested : CraftPathKind.BuildAvailability;
                 case LinkMode.BuildDisplay:
                     return CraftPathKind.BuildDisplay;
                 case LinkMode.Placement:
-                    return ambient == LinkMode.Placement ? CraftPathKind.NestedPlacement : CraftPathKind.Placement;
+                    return ambient == LinkMode.Placement ? CraftPathKind.BuildRequirementNested : CraftPathKind.Placement;
                 case LinkMode.Consumption:
                     return CraftPathKind.Consumption;
                 default:

@@ -287,7 +287,7 @@ namespace LocalCraftFromStoragePrime
             try
             {
                 loaded = PerformanceDiagnostics.Enabled
-                    ? EnumerateTimed(EnumerateCaller.Scan)
+                    ? EnumerateTimed(EnumerateCaller.DiscoveryScan)
                     : EnumerateLoaded();
             }
             catch (Exception error)

@@ -23,7 +23,7 @@ sealed class SupplyPaymentOperation : StorageOperation
     { _target = target; _origin = origin; _radius = radius; }
     internal override bool CanUse(Container? chest)
         => chest != null && ContainerEligibility.Check(Player, chest, Settings, out _) && BuildActionRules.SourceEligible(
-            (chest.transform.position - _origin).sqrMagnitude, null, _radius);
+            (chest.transform.position - _origin).sqrMagnitude, null, _radius, false);
     internal override string? InvalidReason()
     {
         if (base.InvalidReason() is { } reason) return reason;
@@ -40,7 +40,7 @@ sealed class SupplyPaymentOperation : StorageOperation
     }
     Container? FindSource()
     {
-        using var suppressed = MaterialLinkScope.Enter();
+        using var suppressed = MaterialLinkScope.Enter(null);
         foreach (var found in ContainerDiscovery.FindForAction(Player, _origin, _radius, Settings))
         {
             var inventory = ContainerApi.LoadInventory(found.Container);
@@ -58,7 +58,7 @@ sealed class SupplyPaymentOperation : StorageOperation
         var prefab = string.Empty;
         var diagnostic = $"Storage {Id}: supply target={_target.GetType().Name} stage=preparing";
         var debitCheated = false;
-        var status = SupplyHandoff.Run<ZNetView>(() => MaterialLinkScope.Enter(), () =>
+        var status = SupplyHandoff.Run<ZNetView>(() => MaterialLinkScope.Enter(null), () =>
         {
             var phase = "checking-carried";
             try

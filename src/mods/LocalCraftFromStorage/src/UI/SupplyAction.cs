@@ -24,7 +24,7 @@ static class SupplyAction
     }
     internal static bool Carries(Player player, string item)
     {
-        using var scope = MaterialLinkScope.Enter();
+        using var scope = MaterialLinkScope.Enter(null);
         return player.GetInventory()?.HaveItem(item) != false;
     }
     internal static string FuelName(ItemDrop fuel)
@@ -236,7 +236,7 @@ static class SmelterAddOreSupplyPatch
             SupplyAction.Diagnose(__instance);
             if (!SupplyAction.SuppliesAny(__instance, settings) || (UnityEngine.Object)SupplyTarget.View(__instance) == (UnityEngine.Object)null)
                 return true;
-            using (MaterialLinkScope.Enter())
+            using (MaterialLinkScope.Enter(null))
             {
                 var carried = player.GetInventory();
                 if (carried == null || SupplyAction.CarriesOre(__instance, carried)) return true;

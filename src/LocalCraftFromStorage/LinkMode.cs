@@ -1,0 +1,3 @@
+namespace LocalCraftFromStoragePrime;
+
+internal enum LinkMode { None, RequirementCheck, RequirementDisplay, Consumption, BuildRequirement, BuildDisplay, Placement }

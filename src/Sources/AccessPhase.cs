@@ -1,0 +1,3 @@
+namespace LocalCraftFromStoragePrime;
+
+internal enum AccessPhase { Idle, Ready, Held, Released, Aborted }

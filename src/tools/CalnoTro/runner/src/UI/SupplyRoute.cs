@@ -1,0 +1,3 @@
+namespace LocalCraftFromStoragePrime;
+
+internal enum SupplyRoute { Unknown, Fuel, Ore, NonOre }

@@ -1,0 +1,45 @@
+using System;
+using System.IO;
+using LocalCraftFromStoragePrime.Example;
+
+namespace LocalCraftFromStoragePrime.Tests;
+
+// Loads the plug-in in the stand-in host exactly as the example does, in a fresh BepInEx folder,
+// with the console captured.
+public sealed class Scenario : IDisposable
+{
+    readonly TextWriter _console = Console.Out;
+    readonly StringWriter _log = new();
+    public string Root { get; } = Path.Combine(Path.GetTempPath(), "lcfsp-" + Guid.NewGuid().ToString("N"));
+    public Host Host { get; }
+    public ScenarioRunner Runner { get; }
+
+    public Scenario(string existingConfig = null)
+    {
+        Directory.CreateDirectory(Path.Combine(Root, "config"));
+        Console.SetOut(_log);
+        Host = new Host(Root);
+        if (existingConfig != null) File.WriteAllText(Host.ConfigFilePath, existingConfig);
+        Host.Load();
+        Host.StartWorld();
+        Runner = new ScenarioRunner(Host);
+    }
+
+    public Scenario Run(string text)
+    {
+        Runner.RunText(text);
+        return this;
+    }
+
+    public string Output => _log.ToString();
+
+    public void Dispose()
+    {
+        try { Host.Dispose(); }
+        finally
+        {
+            Console.SetOut(_console);
+            try { Directory.Delete(Root, true); } catch (IOException) { }
+        }
+    }
+}
