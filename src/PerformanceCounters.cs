@@ -655,7 +655,7 @@ namespace LocalCraftFromStoragePrime
         {
             summary = string.Empty;
 
-            if (windowSeconds < WindowSeconds || (_frames <= 0 && !HasActivity))
+            if (windowSeconds < WindowSeconds || (_frames <= 0 || !HasActivity))
             {
                 _pendingAttribution = string.Empty;
                 if (windowSeconds >= WindowSeconds)
