@@ -30,6 +30,7 @@ public sealed partial class ScenarioRunner
     public readonly Dictionary<string, GameObject> ContainerPrefabs = new(StringComparer.OrdinalIgnoreCase);
     public readonly Dictionary<string, Container> Containers = new(StringComparer.OrdinalIgnoreCase);
     public readonly Dictionary<string, ZDO> ContainerZdos = new(StringComparer.OrdinalIgnoreCase);
+    readonly Dictionary<string, GameObject> _containerPrefabOf = new(StringComparer.OrdinalIgnoreCase);
     public readonly PieceTable Hammer;
 
     public ScenarioRunner(Host host)
@@ -186,16 +187,23 @@ public sealed partial class ScenarioRunner
         zdo.Set(ZDOVars.s_items, inventory.Save());
         if (options.TryGetValue("owner", out var owner)) zdo.SetOwner((long)ParseFloat(owner));
         ContainerZdos[name] = zdo;
+        _containerPrefabOf[name] = prefab;
         if (!options.ContainsKey("pending")) LoadContainer(name);
     }
 
     public Container LoadContainer(string name)
     {
         var zdo = ContainerZdos.TryGetValue(name, out var found) ? found : throw new ScenarioException($"unknown container '{name}'");
-        var view = ZNetScene.instance.CreateObject(zdo);
-        var container = view.GetComponent<Container>();
-        Containers[name] = container;
-        return container;
+        // The world creates the object for its known ZDO, from this declaration's prefab (size, privacy).
+        var prefab = _containerPrefabOf[name];
+        ZNetView.m_initZDO = zdo;
+        try
+        {
+            var go = Object.Instantiate(prefab, zdo.GetPosition(), Quaternion.identity);
+            go.name = prefab.name;
+            return Containers[name] = go.GetComponent<Container>();
+        }
+        finally { ZNetView.m_initZDO = null; }
     }
 
     GameObject ContainerPrefab(string type, Dictionary<string, string> options)
