@@ -124,9 +124,13 @@ public class Smelter : MonoBehaviour
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool OnAddFuel(Switch sw, Humanoid user, ItemDrop.ItemData item)
+    public bool OnAddFuel(Switch sw, Humanoid user, ItemDrop.ItemData item) =>
+        AddFuel(m_nview, m_fuelItem, GetFuel(), m_maxFuel, user, item);
+
+    // A station's fuel switch: takes one carried fuel item (the picked one, or any carried) when there is room.
+    public static bool AddFuel(ZNetView nview, ItemDrop fuelItem, float fuel, int maxFuel, Humanoid user, ItemDrop.ItemData item)
     {
-        string name = m_fuelItem.m_itemData.m_shared.m_name;
+        string name = fuelItem.m_itemData.m_shared.m_name;
         var inventory = user.GetInventory();
         if (item != null && item.m_shared.m_name != name)
         {
@@ -138,7 +142,7 @@ public class Smelter : MonoBehaviour
             user.Message(MessageHud.MessageType.Center, "$msg_donthaveany " + name);
             return false;
         }
-        if (GetFuel() > m_maxFuel - 1)
+        if (fuel > maxFuel - 1)
         {
             user.Message(MessageHud.MessageType.Center, "$msg_itsfull");
             return false;
@@ -146,7 +150,7 @@ public class Smelter : MonoBehaviour
         user.Message(MessageHud.MessageType.Center, "$msg_added " + name);
         if (item != null) inventory.RemoveItem(item, 1);
         else inventory.RemoveItem(name, 1);
-        m_nview.InvokeRPC("RPC_AddFuel");
+        nview.InvokeRPC("RPC_AddFuel");
         return true;
     }
 
@@ -213,31 +217,8 @@ public class CookingStation : MonoBehaviour
     public float GetFuel() => m_nview.GetZDO().GetFloat(ZDOVars.s_fuel);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool OnAddFuelSwitch(Switch sw, Humanoid user, ItemDrop.ItemData item)
-    {
-        string name = m_fuelItem.m_itemData.m_shared.m_name;
-        var inventory = user.GetInventory();
-        if (item != null && item.m_shared.m_name != name)
-        {
-            user.Message(MessageHud.MessageType.Center, "$msg_wrongitem");
-            return false;
-        }
-        if (item == null && !inventory.HaveItem(name))
-        {
-            user.Message(MessageHud.MessageType.Center, "$msg_donthaveany " + name);
-            return false;
-        }
-        if (GetFuel() > m_maxFuel - 1)
-        {
-            user.Message(MessageHud.MessageType.Center, "$msg_itsfull");
-            return false;
-        }
-        user.Message(MessageHud.MessageType.Center, "$msg_added " + name);
-        if (item != null) inventory.RemoveItem(item, 1);
-        else inventory.RemoveItem(name, 1);
-        m_nview.InvokeRPC("RPC_AddFuel");
-        return true;
-    }
+    public bool OnAddFuelSwitch(Switch sw, Humanoid user, ItemDrop.ItemData item) =>
+        Smelter.AddFuel(m_nview, m_fuelItem, GetFuel(), m_maxFuel, user, item);
 
     public void RPC_AddFuel(long sender)
     {
