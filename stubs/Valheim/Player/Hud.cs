@@ -76,13 +76,14 @@ public class Hud : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetupPieceInfo(Piece piece)
     {
+        // Row i shows requirement i; a requirement that is not shown, and the rows past the end, are hidden.
         var player = Player.m_localPlayer;
-        int i = 0;
-        if (piece != null && player != null)
-            foreach (var req in piece.m_resources)
-                if (req.m_resItem != null && i < m_requirementItems.Length &&
-                    InventoryGui.SetupRequirement(m_requirementItems[i].transform, req, player, false, 0)) i++;
-        for (; i < m_requirementItems.Length; i++) InventoryGui.HideRequirement(m_requirementItems[i].transform);
+        for (int i = 0; i < m_requirementItems.Length; i++)
+        {
+            var req = piece != null && player != null && i < piece.m_resources.Length ? piece.m_resources[i] : null;
+            if (req == null || !InventoryGui.SetupRequirement(m_requirementItems[i].transform, req, player, false, 0))
+                InventoryGui.HideRequirement(m_requirementItems[i].transform);
+        }
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
