@@ -30,14 +30,23 @@ public sealed partial class ScenarioRunner
         return gui;
     }
 
-    // craft RECIPE [AMOUNT]: select the recipe, press Craft, run frames until the craft and its storage work are done
+    // craft RECIPE [AMOUNT] [cancel]: select the recipe, press Craft (with cancel, press Cancel as soon as the craft
+    // waits on storage), run frames until the craft and its storage work are done
     void Craft(string[] args)
     {
         var name = Arg(args, 0, "RECIPE");
-        int amount = args.Length > 1 ? (int)ParseFloat(args[1]) : 1;
-        Console.WriteLine($"> craft {name}{(amount > 1 ? " " + amount : "")}");
+        bool cancel = args.Length > 1 && args[^1].Equals("cancel", StringComparison.OrdinalIgnoreCase);
+        int amount = args.Length > (cancel ? 2 : 1) ? (int)ParseFloat(args[1]) : 1;
+        Console.WriteLine($"> craft {name}{(amount > 1 ? " " + amount : "")}{(cancel ? " cancel" : "")}");
         var gui = SelectRecipe(name, amount);
         gui.OnCraftPressed();
+        for (float t = 0; cancel && t < 10f && gui.m_craftTimer >= 0f && !ContainerAccessService.Busy; t += EngineLoop.StepSeconds)
+            Host.Frames(EngineLoop.StepSeconds);
+        if (cancel && ContainerAccessService.Busy)
+        {
+            Console.WriteLine("  Cancel pressed while the craft waits on storage");
+            gui.OnCraftCancelPressed();
+        }
         for (float t = 0; t < 10f && (gui.m_craftTimer >= 0f || ContainerAccessService.Busy); t += 0.1f) Host.Frames(0.1f);
         Host.Frames(0.1f);
         PrintState();

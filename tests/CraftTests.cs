@@ -75,4 +75,15 @@ public class CraftTests
         Assert.Equal(refused ? 2 : 0, Carried(s, "stone"));
         Assert.Equal(refused, MessageHud.instance.m_shown.Contains("Storage is currently unavailable."));
     }
+
+    // Cancel pressed while peer 2 has not answered: nothing is crafted or taken, and the next craft works as usual.
+    [Fact]
+    public void CancelWhileTheChestsOwnerHasNotAnsweredTakesNothing()
+    {
+        using var s = new Scenario().Run(World + "container chest 2 0 owner=2 : Wood:10\nplayer 0 1 : Stone:2\ncraft Club cancel");
+        Assert.Contains("Cancel pressed while the craft waits on storage", s.Output);
+        Assert.Equal((0, 2, 10), (Carried(s, "club"), Carried(s, "stone"), Count(s, "chest", "wood")));
+        s.Run("craft Club");
+        Assert.Equal((1, 0, 4), (Carried(s, "club"), Carried(s, "stone"), Count(s, "chest", "wood")));
+    }
 }

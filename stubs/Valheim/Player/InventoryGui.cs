@@ -160,12 +160,7 @@ public class InventoryGui : MonoBehaviour
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnCraftCancelPressed()
-    {
-        m_craftRecipe = null;
-        m_craftUpgradeItem = null;
-        m_craftTimer = -1f;
-    }
+    public void OnCraftCancelPressed() => m_craftTimer = -1f;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void DoCrafting(Player player)
