@@ -1,4 +1,5 @@
-// Store Nearby's waiting state: a pending container loaded later, console commands typed, the button's state shown.
+// Store Nearby's waiting state: a pending container loaded later, console commands typed, the button's state shown,
+// and leaving the world, which resets it.
 using System;
 using System.Threading;
 
@@ -30,6 +31,17 @@ public sealed partial class ScenarioRunner
             if (!Terminal.TryRunCommand(text, new ConsoleEcho())) Console.WriteLine("  console: unknown command");
             Host.Frames(0.1f);
             if (InventoryGui.IsVisible()) PrintButton();
+        };
+        // leave [nosave]: the player leaves the world (Game.Shutdown, which shuts ZNet down; nosave: ZNet.ShutdownWithoutSave);
+        // prints the state and the preview setting. The world is gone: the last command of a scenario.
+        Commands["leave"] = args =>
+        {
+            bool nosave = args.Length > 0 && args[0].Equals("nosave", StringComparison.OrdinalIgnoreCase);
+            Console.WriteLine($"> leave{(nosave ? " nosave" : "")}");
+            if (nosave) ZNet.instance.ShutdownWithoutSave();
+            else Game.instance.Shutdown();
+            PrintState();
+            Console.WriteLine($"  StorageLoadingPreview: {Plugin.StorageLoadingPreview.Value}");
         };
         // button: open the inventory (if closed), look at Store Nearby for a moment, print its state
         Commands["button"] = _ =>

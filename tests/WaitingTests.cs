@@ -158,4 +158,26 @@ public class WaitingTests
         Assert.False(budget.Allow(5.5));
         Assert.Equal(3, budget.Dropped);
     }
+
+    // Leaving while a craft waits on peer 2's reply ends the operation: nothing is taken and the preview is off.
+    [Theory]
+    [InlineData("leave", "context-reset world exit")]
+    [InlineData("leave nosave", "context-reset disconnect")]
+    public void LeavingTheWorldEndsAnOperationWaitingOnAPeer(string leave, string reset)
+    {
+        using var s = new Scenario().Run("item Wood\nitem Club type=OneHandedWeapon stack=1\nrecipe Club Club res=Wood:6\n" +
+            "config \"99 - Diagnostics\" StorageReadinessDiagnostics true\ncontainer chest 2 0 owner=2 : Wood:10\nplayer 0 1\nconsole lcfs_storage_preview on");
+        var gui = InventoryGui.instance;
+        gui.Show(null);
+        gui.SetSelectedRecipe(s.Runner.Recipes["Club"]);
+        gui.OnCraftPressed();
+        for (int i = 0; i < 100 && ZNet.PendingCount == 0; i++) s.Host.Frames(0.02f);
+        Assert.True(ContainerAccessService.Busy);
+        s.Run(leave);
+        s.Host.Frames(1f);
+        Assert.False(ContainerAccessService.Busy);
+        Assert.Contains(reset, s.Output);
+        Assert.False(Plugin.StorageLoadingPreview.Value);
+        Assert.Equal((0, 10), (Count(s.Runner.Player.GetInventory(), "club"), Count(s.Runner.Containers["chest"].GetInventory(), "wood")));
+    }
 }
