@@ -60,11 +60,7 @@ public class CraftTests
     public void ChestOfAnotherPeerIsUsedOnlyAfterItsReplyGrantsIt(bool refused)
     {
         using var s = new Scenario().Run(World + "container chest 2 0 owner=2 : Wood:10\nplayer 0 1 : Stone:2");
-        var gui = InventoryGui.instance;
-        gui.Show(null);
-        gui.SetSelectedRecipe(s.Runner.Recipes["Club"]);
-        gui.OnCraftPressed();
-        for (int i = 0; i < 100 && ZNet.PendingCount == 0; i++) s.Host.Frames(0.02f);
+        s.PressCraftUntilAPeerIsAsked("Club");
         Assert.Equal(1, ZNet.PendingCount);
         Assert.Equal(10, Count(s, "chest", "wood"));
         var zdo = s.Runner.ContainerZdos["chest"];

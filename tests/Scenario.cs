@@ -33,6 +33,16 @@ public sealed class Scenario : IDisposable
 
     public string Output => _log.ToString();
 
+    // Selects the recipe, presses Craft and runs frames until its storage work asks another peer for a chest.
+    public void PressCraftUntilAPeerIsAsked(string recipe)
+    {
+        var gui = InventoryGui.instance;
+        gui.Show(null);
+        gui.SetSelectedRecipe(Runner.Recipes[recipe]);
+        gui.OnCraftPressed();
+        for (int i = 0; i < 100 && ZNet.PendingCount == 0; i++) Host.Frames(0.02f);
+    }
+
     public void Dispose()
     {
         try { Host.Dispose(); }

@@ -167,11 +167,7 @@ public class WaitingTests
     {
         using var s = new Scenario().Run("item Wood\nitem Club type=OneHandedWeapon stack=1\nrecipe Club Club res=Wood:6\n" +
             "config \"99 - Diagnostics\" StorageReadinessDiagnostics true\ncontainer chest 2 0 owner=2 : Wood:10\nplayer 0 1\nconsole lcfs_storage_preview on");
-        var gui = InventoryGui.instance;
-        gui.Show(null);
-        gui.SetSelectedRecipe(s.Runner.Recipes["Club"]);
-        gui.OnCraftPressed();
-        for (int i = 0; i < 100 && ZNet.PendingCount == 0; i++) s.Host.Frames(0.02f);
+        s.PressCraftUntilAPeerIsAsked("Club");
         Assert.True(ContainerAccessService.Busy);
         s.Run(leave);
         s.Host.Frames(1f);
