@@ -14,10 +14,12 @@ public sealed partial class ScenarioRunner
         Commands["buildmenu"] = BuildMenu;
     }
 
-    // build PIECE X Z: select the piece in the hammer, ghost at X Z, the place input, frames until done
+    // build PIECE X Z: close the inventory (the place input does not reach the player while it is shown),
+    // select the piece in the hammer, ghost at X Z, the place input, frames until done
     void Build(string[] args)
     {
         Console.WriteLine("> build " + string.Join(" ", args));
+        InventoryGui.instance.Hide();
         var piece = SelectPiece(Arg(args, 0, "PIECE"));
         Player.m_placementGhost.transform.position = Position(args, 1);
         Player.m_placeInput = true;
