@@ -141,7 +141,8 @@ namespace LocalCraftFromStoragePrime
 
             RecordCacheMiss(player, station, origin, radius, settings, now, callbacksPresent);
 
-            var containers = Scan(player, origin, radius, settings, station, onRejected, onDiscoveryFailed);
+            bool failed = false;
+            var containers = Scan(player, origin, radius, settings, station, onRejected, delegate { failed = true; onDiscoveryFailed?.Invoke(); });
             _cachedPlayer = player;
             _cachedStation = station;
             _cachedSettings = settings;
@@ -150,7 +151,7 @@ namespace LocalCraftFromStoragePrime
             _cacheTime = now;
             _checkedFrame = Time.frameCount;
             _lastQueryFrame = Time.frameCount;
-            _cachedContainers = containers;
+            _cachedContainers = failed ? null : containers;
             PerformanceDiagnostics.OnDiscoveryScan(scanStarted, containers.Count);
             Plugin.Debug(string.Format("Found {0} eligible containers within {1:0.#}m.", containers.Count, radius));
             return containers;

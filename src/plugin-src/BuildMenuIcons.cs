@@ -166,8 +166,9 @@ internal static class BuildMenuIcons
             return false;
         if( ZoneSystem.instance.GetGlobalKey( piece.FreeBuildKey() ) )
             return true;
+        // An unavailable snapshot counts nothing; carried materials still decide.
         if( !storage.Available )
-            return true;
+            hasOrigin = false;
         foreach( Piece.Requirement requirement in piece.m_resources )
         {
             if( requirement.m_resItem == null || requirement.m_amount <= 0 )
