@@ -120,8 +120,8 @@ public sealed partial class ScenarioRunner
         var name = Arg(args, 0, "NAME");
         var station = StationPrefab(name);
         var options = Options(args);
-        if (options.TryGetValue("range", out var range)) station.m_rangeBuild = ParseFloat(range);
-        Object.Instantiate(station.gameObject, Position(args, 1), Quaternion.identity);
+        var placed = Object.Instantiate(station.gameObject, Position(args, 1), Quaternion.identity).GetComponent<CraftingStation>();
+        if (options.TryGetValue("range", out var range)) placed.m_rangeBuild = ParseFloat(range);
     }
 
     CraftingStation StationPrefab(string name)
@@ -179,13 +179,13 @@ public sealed partial class ScenarioRunner
         var type = Get(options, "type", "piece_chest_wood");
         var prefab = ContainerPrefab(type, options);
         var position = Position(head, 1);
-        long creator = (long)ParseFloat(Get(options, "creator", "1"));
+        long creator = ParseLong(Get(options, "creator", "1"));
         var inventory = new Inventory(name, null, prefab.GetComponent<Container>().m_width, prefab.GetComponent<Container>().m_height);
         foreach (var item in contents) Put(inventory, item);
         var zdo = ZDOMan.instance.CreateNewZDO(position, type.GetStableHashCode());
         zdo.Set(ZDOVars.s_creator, creator);
         zdo.Set(ZDOVars.s_items, inventory.Save());
-        if (options.TryGetValue("owner", out var owner)) zdo.SetOwner((long)ParseFloat(owner));
+        if (options.TryGetValue("owner", out var owner)) zdo.SetOwner(ParseLong(owner));
         ContainerZdos[name] = zdo;
         _containerPrefabOf[name] = prefab;
         if (!options.ContainsKey("pending")) LoadContainer(name);
@@ -231,7 +231,7 @@ public sealed partial class ScenarioRunner
         go.transform.position = Position(head, 0);
         go.AddComponent<ZNetView>();
         Player = go.AddComponent<Player>();
-        Player.m_playerID = (long)ParseFloat(Get(options, "id", "1"));
+        Player.m_playerID = ParseLong(Get(options, "id", "1"));
         Player.m_localPlayer = Player;
         foreach (var item in contents) Put(Player.GetInventory(), item);
     }
@@ -351,6 +351,9 @@ public sealed partial class ScenarioRunner
 
     public static float ParseFloat(string text) =>
         float.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out var value) ? value : throw new ScenarioException($"not a number: '{text}'");
+
+    public static long ParseLong(string text) =>
+        long.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out var value) ? value : throw new ScenarioException($"not a whole number: '{text}'");
 
     // Words split on blanks; "double quotes" keep blanks.
     public static string[] Split(string line)

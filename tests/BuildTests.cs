@@ -22,11 +22,14 @@ public class BuildTests
         Assert.Equal(0, Wood(s.Runner.Player.GetInventory()));
     }
 
-    [Fact]
-    public void PieceWhoseStationIsOutOfRangeIsNeitherPlacedNorPaid()
+    // The second workbench keeps the default range (10), not the first one's.
+    [Theory]
+    [InlineData("")]
+    [InlineData("station piece_workbench 55 0\n")]
+    public void PieceWhoseStationIsOutOfRangeIsNeitherPlacedNorPaid(string station)
     {
         using var s = new Scenario();
-        s.Run(World + "container chest1 43 0 : Wood:10\nplayer 40 1 : Hammer Wood:2\nbuild wall 41 3");
+        s.Run(World + station + "container chest1 43 0 : Wood:10\nplayer 40 1 : Hammer Wood:2\nbuild wall 41 3");
         Assert.Equal(0, Placed(s));
         Assert.Equal(10, Wood(s.Runner.Containers["chest1"].GetInventory()));
         Assert.Equal(2, Wood(s.Runner.Player.GetInventory()));

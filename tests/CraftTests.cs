@@ -37,9 +37,10 @@ public class CraftTests
     [InlineData(": Wood:10 ArrowWood:1@4,0")]
     [InlineData("type=piece_chest_barrel : Wood:10")]
     [InlineData("private creator=2 : Wood:10")]
+    [InlineData("private creator=100000000 : Wood:10")]
     public void ExcludedUnselectedAndPrivateChestsAreNeverTouched(string skipped)
     {
-        using var s = new Scenario().Run(World + $"container skipped 1 0 {skipped}\ncontainer chest 3 0 : Wood:6\nplayer 0 1 : Stone:2\ncraft Club");
+        using var s = new Scenario().Run(World + $"container skipped 1 0 {skipped}\ncontainer chest 3 0 : Wood:6\nplayer 0 1 id=100000001 : Stone:2\ncraft Club");
         Assert.Equal(1, Carried(s, "club"));
         Assert.Equal((10, 0), (Count(s, "skipped", "wood"), Count(s, "chest", "wood")));
     }
