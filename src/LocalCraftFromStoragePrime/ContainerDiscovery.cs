@@ -141,8 +141,7 @@ namespace LocalCraftFromStoragePrime
 
             RecordCacheMiss(player, station, origin, radius, settings, now, callbacksPresent);
 
-            bool failed = false;
-            var containers = Scan(player, origin, radius, settings, station, onRejected, delegate { failed = true; onDiscoveryFailed?.Invoke(); });
+            var containers = Scan(player, origin, radius, settings, station, onRejected, out bool failed, onDiscoveryFailed);
             _cachedPlayer = player;
             _cachedStation = station;
             _cachedSettings = settings;
@@ -268,7 +267,7 @@ namespace LocalCraftFromStoragePrime
             CraftingStation station = null)
         {
             long started = PerformanceDiagnostics.Timestamp();
-            var containers = Scan(player, origin, radius, settings, station, null);
+            var containers = Scan(player, origin, radius, settings, station, null, out _);
             PerformanceDiagnostics.OnDiscoveryScan(started, containers.Count);
             return containers;
         }
@@ -280,8 +279,10 @@ namespace LocalCraftFromStoragePrime
             RuntimeSettings settings,
             CraftingStation station,
             Action<string> onRejected,
+            out bool failed,
             Action onDiscoveryFailed = null)
         {
+            failed = false;
             var results = new List<NearbyContainer>();
             float limit = radius * radius;
             IReadOnlyList<Container> loaded;
@@ -295,6 +296,7 @@ namespace LocalCraftFromStoragePrime
             {
                 Plugin.Log.LogWarning("Could not discover nearby containers: " + error.GetType().Name + ": " + error.Message);
                 ClearCache();
+                failed = true;
                 onDiscoveryFailed?.Invoke();
                 return results;
             }
