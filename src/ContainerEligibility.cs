@@ -1,11 +1,10 @@
 using System;
-using TargetContainer = global::Container;
 
 namespace LocalCraftFromStoragePrime
 {
     internal static class ContainerEligibility
     {
-        internal static bool Check(Player player, TargetContainer container, RuntimeSettings settings, out ZNetView view, Action<string> onRejected = null)
+        internal static bool Check(Player player, Container container, RuntimeSettings settings, out ZNetView view, Action<string> onRejected = null)
         {
             view = null;
             try
@@ -50,7 +49,7 @@ namespace LocalCraftFromStoragePrime
             }
         }
 
-        private static bool Reject(string reason, TargetContainer container, Action<string> onRejected)
+        private static bool Reject(string reason, Container container, Action<string> onRejected)
         {
             if (StorageTrace.Enabled && ContainerAccessService.Current?.Kind == StorageOperationKind.Deposit)
             {

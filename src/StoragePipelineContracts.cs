@@ -1,13 +1,12 @@
 using System;
 using System.Diagnostics.CodeAnalysis;
 using UnityEngine;
-using TargetContainer = global::Container;
 
 namespace LocalCraftFromStoragePrime
 {
     internal static class ContainerApi
     {
-        internal static ZNetView GetView(TargetContainer container)
+        internal static ZNetView GetView(Container container)
         {
             var view = PatchContracts.ContainerViewField?.GetValue(container) as ZNetView;
             if (!ReferenceEquals(view, null))
@@ -17,7 +16,7 @@ namespace LocalCraftFromStoragePrime
             return container.GetComponent<ZNetView>() ?? container.GetComponentInParent<ZNetView>();
         }
 
-        internal static Inventory LoadInventory(TargetContainer container)
+        internal static Inventory LoadInventory(Container container)
         {
             if (PatchContracts.LoadContainer == null)
             {
@@ -43,29 +42,29 @@ namespace LocalCraftFromStoragePrime
                     inventory != null);
             }
         }
-        internal static void Save(TargetContainer container)
+        internal static void Save(Container container)
         {
             ZNetView view = GetView(container);
             if (view == null || !view.IsValid() || !view.IsOwner()) throw new StorageAbort("ownership lost");
-            if (PatchContracts.SaveContainer == null) throw new MissingMethodException(typeof(TargetContainer).FullName, "Save");
+            if (PatchContracts.SaveContainer == null) throw new MissingMethodException(typeof(Container).FullName, "Save");
             PatchContracts.SaveContainer.Invoke(container);
         }
 
-        internal static bool CanAccess(TargetContainer container, long playerId)
+        internal static bool CanAccess(Container container, long playerId)
         {
             return PatchContracts.CheckAccess?.Invoke(container, playerId) ?? false;
         }
 
-        internal static bool IsLocallyOpen(TargetContainer container)
+        internal static bool IsLocallyOpen(Container container)
         {
             return InventoryGui.instance != null && PatchContracts.OpenContainerField?.GetValue(InventoryGui.instance) == container;
         }
 
-        internal static void ClearLocalUseFlag(TargetContainer chest)
+        internal static void ClearLocalUseFlag(Container chest)
         {
             PatchContracts.ContainerInUseField.SetValue(chest, false);
         }
-        internal static string SafeName(TargetContainer container)
+        internal static string SafeName(Container container)
         {
             try { return container == null ? "<unavailable container>" : container.name; }
             catch (Exception) { return "<unavailable container>"; }
