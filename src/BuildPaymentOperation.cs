@@ -233,7 +233,7 @@ internal sealed class CraftPaymentOperation : PaymentOperation {
             _gui != null &&
             InventoryGui.IsVisible() &&
             Player!.GetCurrentCraftingStation() == _station &&
-            PaymentGameAccess.SelectedRecipe(_gui) == _recipe &&
+            PaymentGameAccess.CraftRecipe(_gui) == _recipe &&
             MaterialLinkContextFactory.ForSelectedRecipe(Player!, LinkMode.Consumption)?.Recipe == _recipe &&
             PaymentGameAccess.CraftUpgradeItem(_gui) == _upgrade &&
             (_upgrade is null || (Player!.GetInventory().ContainsItem(_upgrade) && _upgrade.m_quality == _quality)) &&
@@ -277,18 +277,18 @@ internal sealed class PlayerInventorySnapshot {
 
     internal void Restore() {
         var all = _player.GetInventory().GetAllItems();
-        var added = all.Where(i => !_items.Any(x => ReferenceEquals(x.Item1, i))).ToList();
+        var added = all.Where(i => !_items.Any(x => ReferenceEquals(x.Item, i))).ToList();
         all.Clear();
         foreach (var item in _items) {
-            item.Item1.m_stack = item.Stack;
-            all.Add(item.Item1);
+            item.Item.m_stack = item.Stack;
+            all.Add(item.Item);
         }
         foreach (var item in added) {
             Attempt(() => _player.UnequipItem(item, true), "unequip");
         }
         Attempt(() => PaymentGameAccess.NotifyInventoryChanged(_player.GetInventory()), "change notification");
-        foreach (var item in _items.Where(item => item.Equipped && !_player.IsItemEquiped(item.Item1))) {
-            Attempt(() => _player.EquipItem(item.Item1, false), "re-equip");
+        foreach (var item in _items.Where(item => item.Equipped && !_player.IsItemEquiped(item.Item))) {
+            Attempt(() => _player.EquipItem(item.Item, false), "re-equip");
         }
     }
 

@@ -168,8 +168,8 @@ namespace LocalCraftFromStoragePrime;
 
         private static void Postfix(Hud __instance, Piece piece, MaterialLinkScope __state)
         {
-            var hiddenIconPass = MaterialLinkScope.Current?.Mode == LinkMode.BuildDisplay;
-            long batchStarted = hiddenIconPass ? PerformanceDiagnostics.Timestamp() : 0L;
+            var buildDisplay = MaterialLinkScope.Current?.Mode == LinkMode.BuildDisplay;
+            long rowsStarted = buildDisplay ? PerformanceDiagnostics.Timestamp() : 0L;
             try
             {
                 BuildRequirementColors.Refresh(__instance, MaterialLinkScope.Current);
@@ -180,7 +180,7 @@ namespace LocalCraftFromStoragePrime;
             }
             finally
             {
-                PerformanceDiagnostics.OnBuildUi(true, batchStarted);
+                PerformanceDiagnostics.OnBuildUi(true, rowsStarted);
                 __state?.Dispose();
             }
         }

@@ -67,7 +67,7 @@ internal static class ContainerAccessService
     internal static long SessionEpoch { get; private set; }
     internal static StorageOperation? Current { get; private set; }
     internal static bool Busy => Current != null;
-    internal static bool HasPending(Container chest) => Channels.TryGetValue(chest, out var channel) && channel.Replies > 0;
+    internal static bool HasPending(Container chest) => Channels.TryGetValue(chest, out var channel) && channel.PendingReplies > 0;
     internal static bool OwnHold(Container chest) => Current?.Holds.Any(h => h.Chest == chest) == true;
     internal static bool Start(StorageOperation operation)
     {
@@ -138,10 +138,10 @@ internal static class ContainerAccessService
             if (channel.Live && channel.Owner == owner)
             {
                 Plugin.Debug($"Storage {operation.Id}: adopt outstanding request chest={view.GetZDO().m_uid} owner={owner}.");
-                if (StorageTrace.Enabled) StorageTrace.Chest("access-coalesced", chest, operation.Id, $"expectedOwner={owner} outstanding={channel.Replies}");
+                if (StorageTrace.Enabled) StorageTrace.Chest("access-coalesced", chest, operation.Id, $"expectedOwner={owner} outstanding={channel.PendingReplies}");
             }
-            else { channel.Request(Now, owner); Plugin.Debug($"Storage {operation.Id}: request chest={view.GetZDO().m_uid} owner={owner} revision={view.GetZDO().DataRevision} outstanding={channel.Replies}."); 
-            if (StorageTrace.Enabled) StorageTrace.Chest("access-request", chest, operation.Id, $"expectedOwner={owner} outstanding={channel.Replies}");
+            else { channel.Request(Now, owner); Plugin.Debug($"Storage {operation.Id}: request chest={view.GetZDO().m_uid} owner={owner} revision={view.GetZDO().DataRevision} outstanding={channel.PendingReplies}."); 
+            if (StorageTrace.Enabled) StorageTrace.Chest("access-request", chest, operation.Id, $"expectedOwner={owner} outstanding={channel.PendingReplies}");
             Send(view, owner, operation.Player.GetPlayerID()); }
         }
         var access = waiting.Observe(Now, view.GetZDO().GetOwner(), ZNet.GetUID());
@@ -197,10 +197,10 @@ internal static class ContainerAccessService
         if (!Channels.TryGetValue(chest, out var channel)) return true;
         channel.Reply();
         if (channel.Waiting != null && sender != channel.Waiting.ExpectedOwner)
-            Plugin.Debug($"Ignored mismatched open reply sender={sender} expected={channel.Waiting.ExpectedOwner} outstanding={channel.Replies}.");
+            Plugin.Debug($"Ignored mismatched open reply sender={sender} expected={channel.Waiting.ExpectedOwner} outstanding={channel.PendingReplies}.");
         else
         {
-            Plugin.Debug($"Storage reply: chest={ContainerApi.GetView(chest)?.GetZDO()?.m_uid} sender={sender} granted={granted} outstanding={channel.Replies}.");
+            Plugin.Debug($"Storage reply: chest={ContainerApi.GetView(chest)?.GetZDO()?.m_uid} sender={sender} granted={granted} outstanding={channel.PendingReplies}.");
             channel.Waiting?.Reply(granted);
             if (!granted && channel.ManualPlayer != null) { channel.ManualPlayer.Message(MessageHud.MessageType.Center, "$msg_inuse"); channel.ManualPlayer = null; }
         }

@@ -182,7 +182,7 @@ namespace LocalCraftFromStoragePrime
         {
             List<NearbyContainer> materialized = null;
             float limit = radius * radius;
-            bool order = false;
+            bool needsSort = false;
             bool instrument = PerformanceDiagnostics.Enabled;
             int eligibilityChecks = 0;
             int rejected = 0;
@@ -196,7 +196,7 @@ namespace LocalCraftFromStoragePrime
                     && distance <= limit
                     && ContainerEligibility.Check(player, container, settings, out _);
                 bool refreshedOrder = retains && distance != entry.DistanceSquared;
-                order |= refreshedOrder;
+                needsSort |= refreshedOrder;
                 if (instrument)
                 {
                     eligibilityChecks++;
@@ -222,7 +222,7 @@ namespace LocalCraftFromStoragePrime
                     materialized?.Add(refreshedOrder ? new NearbyContainer(container, distance) : entry);
                 }
             }
-            if (materialized != null && order)
+            if (materialized != null && needsSort)
             {
                 SortByDistance(materialized);
             }

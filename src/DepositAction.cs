@@ -11,11 +11,11 @@ internal static class DepositAction {
             StorageTrace.Event("send-click", $"busy={ContainerAccessService.Busy}");
         }
         var player = Player.m_localPlayer;
-        var inventory = InventoryGui.instance;
+        var gui = InventoryGui.instance;
         if (ContainerAccessService.Busy ||
             !Plugin.Settings.Enabled || !Plugin.Settings.DepositEnabled ||
-            player == null || inventory == null || !InventoryGui.IsVisible() ||
-            inventory.IsContainerOpen() || player.IsDead() || player.IsTeleporting()) {
+            player == null || gui == null || !InventoryGui.IsVisible() ||
+            gui.IsContainerOpen() || player.IsDead() || player.IsTeleporting()) {
             return;
         }
         StorageReadinessMonitor.Tick(true);
@@ -26,7 +26,7 @@ internal static class DepositAction {
             DepositButton.RefreshOperationState();
             return;
         }
-        ContainerAccessService.Start(new DepositOperation(player, inventory));
+        ContainerAccessService.Start(new DepositOperation(player, gui));
         DepositButton.RefreshOperationState();
     }
 }

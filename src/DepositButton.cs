@@ -218,16 +218,16 @@ namespace LocalCraftFromStoragePrime
             {
                 if (_label.font == null) return;
                 var newText = _label.text;
-                var providedReference = _measuredPadding ? 0f : _label.GetPreferredValues("Store Nearby").x;
-                var providedText = !string.IsNullOrEmpty(newText) ? _label.GetPreferredValues(newText).x : 0f;
+                var referenceWidth = _measuredPadding ? 0f : _label.GetPreferredValues("Store Nearby").x;
+                var textWidth = !string.IsNullOrEmpty(newText) ? _label.GetPreferredValues(newText).x : 0f;
                 if (!_measuredPadding)
                 {
                     // Wait for a valid preferred width before measuring the padding.
-                    if (!DepositLabel.IsPositiveFinite(providedReference)) return;
-                    _padding = UnityEngine.Mathf.Max(0, _baseSize.x - providedReference);
+                    if (!DepositLabel.IsPositiveFinite(referenceWidth)) return;
+                    _padding = UnityEngine.Mathf.Max(0, _baseSize.x - referenceWidth);
                     _measuredPadding = true;
                 }
-                _desiredWidth = !string.IsNullOrEmpty(newText) ? providedText + _padding : 0f;
+                _desiredWidth = !string.IsNullOrEmpty(newText) ? textWidth + _padding : 0f;
                 _dirty = false;
             }
 

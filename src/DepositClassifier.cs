@@ -32,30 +32,30 @@ namespace LocalCraftFromStoragePrime
 
         internal static DepositClassification Classify(DepositItemFacts facts, DepositOverride ov)
         {
-            var (category, reason, weird) = Categorize(facts);
+            var (category, reason, unrecognized) = Categorize(facts);
 
             // An override wins; otherwise the category default decides.
             if (ov != null) return new DepositClassification(ov.Decision, category, "Override: " + ov.Reason, false, true);
-            return new DepositClassification(CategoryDefaults[category], category, reason, weird, false);
+            return new DepositClassification(CategoryDefaults[category], category, reason, unrecognized, false);
         }
 
         // An item not in the built-in list: even where its category default sends
         // it, only the Material, Trophy and Fish types are sent.
         internal static DepositClassification ClassifyUnlisted(DepositItemFacts facts)
         {
-            var (category, reason, weird) = Categorize(facts);
+            var (category, reason, unrecognized) = Categorize(facts);
             var decision = CategoryDefaults[category];
             if (decision == DepositDecision.Send && !UnlistedSendTypes.Contains(facts.ItemType))
             {
-                return new DepositClassification(DepositDecision.Keep, category, "Not in the built-in list; only Material, Trophy and Fish are sent (" + reason + ")", weird, false);
+                return new DepositClassification(DepositDecision.Keep, category, "Not in the built-in list; only Material, Trophy and Fish are sent (" + reason + ")", unrecognized, false);
             }
 
-            return new DepositClassification(decision, category, reason, weird, false);
+            return new DepositClassification(decision, category, reason, unrecognized, false);
         }
 
         // What the item is, and why. First match wins: a quest item does not turn
         // into plain material just because the prefab is named in a list.
-        private static (string Category, string Reason, bool Weird) Categorize(DepositItemFacts facts)
+        private static (string Category, string Reason, bool Unrecognized) Categorize(DepositItemFacts facts)
         {
             string type = facts.ItemType;
             if (facts.Quest) return ("quest items", "Quest item", false);

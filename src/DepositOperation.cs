@@ -107,10 +107,10 @@ namespace LocalCraftFromStoragePrime
                             materials.Add("piece_stonecutter");
                             materials.Add($"{Settings.KeepStonePortalMaterials} portal_stone");
                         }
-                        var levelTexts = new List<string>();
-                        foreach (var level in _keepFloors)
-                            levelTexts.Add($"{level.Key}:{level.Value}");
-                        Plugin.Debug($"Deposit {Id} keep materials ({string.Join(" + ", materials)}): {string.Join(", ", levelTexts)}.");
+                        var floorTexts = new List<string>();
+                        foreach (var floor in _keepFloors)
+                            floorTexts.Add($"{floor.Key}:{floor.Value}");
+                        Plugin.Debug($"Deposit {Id} keep materials ({string.Join(" + ", materials)}): {string.Join(", ", floorTexts)}.");
                     }
                 }
 

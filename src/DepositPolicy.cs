@@ -82,10 +82,10 @@ namespace LocalCraftFromStoragePrime
             {
                 DepositItemFacts facts = liveFacts();
                 if (facts.Quest) return (DepositDecision.Keep, "Protected: quest item");
-                DepositClassification category = DepositClassifier.ClassifyUnlisted(facts);
-                categories.Add(category.Category);
-                decision = category.Decision;
-                reason = category.Reason;
+                DepositClassification classification = DepositClassifier.ClassifyUnlisted(facts);
+                categories.Add(classification.Category);
+                decision = classification.Decision;
+                reason = classification.Reason;
             }
             if (_keepNames.Overlaps(names) || _keepCategories.Overlaps(categories)) return (DepositDecision.Keep, "AlwaysKeep");
             if (_sendNames.Overlaps(names) || _sendCategories.Overlaps(categories)) return (DepositDecision.Send, "AlwaysSend");

@@ -25,7 +25,7 @@ internal static class HammerMaterialReader
         int playerId = (int)player.GetPlayerID();
         int worldLevel = Game.m_worldLevel;
         bool diagOn = PerformanceDiagnostics.Enabled;
-        long latestBeforeRefresh = diagOn ? PerformanceDiagnostics.HammerCaptures : 0L;
+        long capturesBeforeRefresh = diagOn ? PerformanceDiagnostics.HammerCaptures : 0L;
         HammerMaterialSnapshot snapshot = _cache.GetOrRefresh(
             now,
             sessionEpoch,
@@ -53,7 +53,7 @@ internal static class HammerMaterialReader
         if( snapshot == null )
             snapshot = HammerMaterialSnapshot.Unavailable( now );
         // Cache hit if the capture counter did not change.
-        if( diagOn && PerformanceDiagnostics.HammerCaptures == latestBeforeRefresh )
+        if( diagOn && PerformanceDiagnostics.HammerCaptures == capturesBeforeRefresh )
             PerformanceDiagnostics.OnHammerHit();
         return snapshot;
     }

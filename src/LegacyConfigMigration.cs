@@ -73,7 +73,7 @@ namespace LocalCraftFromStoragePrime
             var oldDefaults = Tokens(OldIncludedDefaults).ToArray();
             var oldUser = Tokens(oldIncluded).ToArray();
 
-            var oldDefaultTokensInAll = new HashSet<string>(
+            var oldUserKeys = new HashSet<string>(
                 oldUser.Select(OldKey), StringComparer.OrdinalIgnoreCase);
             var defaultSet = new HashSet<string>(oldDefaults, StringComparer.OrdinalIgnoreCase);
             // Tokens already on either current list are never added again.
@@ -91,7 +91,7 @@ namespace LocalCraftFromStoragePrime
             // Defaults the player removed from the old included list were kept back before.
             if (oldIncluded != null)
                 foreach (var t in oldDefaults)
-                    if (!oldDefaultTokensInAll.Contains(t)) Append(t, newKeep);
+                    if (!oldUserKeys.Contains(t)) Append(t, newKeep);
             foreach (var t in Tokens(oldExcluded)) Append(t, newKeep);
             // Custom entries on the old included list are sent.
             foreach (var t in oldUser) if (!defaultSet.Contains(OldKey(t))) Append(t, newSend);
@@ -147,7 +147,7 @@ namespace LocalCraftFromStoragePrime
 
         static void ApplyCore(ConfigFile config, IDictionary<ConfigDefinition, string> orphans, ManualLogSource log, bool explicitContainerTypes, ISet<ConfigDefinition> savedKeys)
         {
-            var unprocessed = (IDictionary<ConfigDefinition, ConfigEntryBase>)config;
+            var boundEntries = (IDictionary<ConfigDefinition, ConfigEntryBase>)config;
             // keys = old definitions to remove, with their serialized values; writes = staged
             // entry changes, committed together and restored if the save fails.
             var keys = new Dictionary<ConfigDefinition, string>();
@@ -170,7 +170,7 @@ namespace LocalCraftFromStoragePrime
             {
                 var oldDef = new ConfigDefinition(retired.OldSec, retired.OldKey);
                 if (!orphans.TryGetValue(oldDef, out var oldValue)) continue;
-                if (!unprocessed.TryGetValue(new ConfigDefinition(retired.NewSec, retired.NewKey), out var target))
+                if (!boundEntries.TryGetValue(new ConfigDefinition(retired.NewSec, retired.NewKey), out var target))
                 {
                     log.LogWarning("Kept old setting '" + retired.OldKey + "': its replacement is unavailable.");
                     continue;

@@ -48,14 +48,14 @@ namespace LocalCraftFromStoragePrime
             bool topDown = equipment;
             for (int row = 0; row < target.GetHeight(); row++)
             {
-                int sourceY = topDown ? row : target.GetHeight() - 1 - row;
-                for (int sourceX = 0; sourceX < target.GetWidth(); sourceX++)
+                int slotY = topDown ? row : target.GetHeight() - 1 - row;
+                for (int slotX = 0; slotX < target.GetWidth(); slotX++)
                 {
-                    if (target.GetItemAt(sourceX, sourceY) != null) continue;
+                    if (target.GetItemAt(slotX, slotY) != null) continue;
                     string prefab = item.m_dropPrefab != null ? item.m_dropPrefab.name : null;
-                    if (!policy.CanCreateStack(prefab, sourceX, sourceY)) continue;
-                    x = sourceX;
-                    y = sourceY;
+                    if (!policy.CanCreateStack(prefab, slotX, slotY)) continue;
+                    x = slotX;
+                    y = slotY;
                     capacity = item.m_shared.m_maxStackSize;
                     return true;
                 }

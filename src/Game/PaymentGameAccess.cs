@@ -6,7 +6,7 @@ namespace LocalCraftFromStoragePrime
 {
     internal static class PaymentGameAccess
     {
-        internal static Recipe SelectedRecipe(InventoryGui gui)=>
+        internal static Recipe CraftRecipe(InventoryGui gui)=>
             Read<Recipe>(PatchContracts.CraftRecipeField,gui);
         internal static ItemDrop.ItemData CraftUpgradeItem(InventoryGui gui)=>
             Read<ItemDrop.ItemData>(PatchContracts.CraftUpgradeItemField,gui);

@@ -85,9 +85,9 @@ static class SupplyAction
     }
     static void DiagnoseCore(Smelter station)
     {
-        var owner = station.GetComponent<ZNetView>();
-        if ((UnityEngine.Object)owner == (UnityEngine.Object)null) owner = station.GetComponentInParent<ZNetView>();
-        var root = (UnityEngine.Object)owner != (UnityEngine.Object)null ? owner.transform : station.transform;
+        var view = station.GetComponent<ZNetView>();
+        if ((UnityEngine.Object)view == (UnityEngine.Object)null) view = station.GetComponentInParent<ZNetView>();
+        var root = (UnityEngine.Object)view != (UnityEngine.Object)null ? view.transform : station.transform;
         var prefab = Utils.GetPrefabName(root.gameObject);
         DiagnoseStation(station, prefab, root);
         if (_foundryInspected) return;
