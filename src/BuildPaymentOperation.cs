@@ -45,7 +45,7 @@ internal sealed class BuildPaymentOperation : PaymentOperation {
         if (!accepted || logAccepted) {
             if (Plugin.DebugLogging?.Value == true) {
                 Plugin.Debug(
-                    $"Storage {Id}: placement {phase} piece={((UnityEngine.Object)_piece).name} " +
+                    $"Storage {Id}: placement {phase} piece={_piece.name} " +
                     $"accepted={accepted} sameGhost={sameGhost} samePrefab={samePrefab} samePiece={samePiece} " +
                     $"ghost={(current != null ? current.name : "missing")} expected={_ghostName ?? "missing"} " +
                     $"ghostPiece={(current != null ? GhostPieceName(current) : "missing")} " +
@@ -122,7 +122,7 @@ internal sealed class BuildPaymentOperation : PaymentOperation {
             if (!Player.TryPlacePiece(_piece)) {
                 Rejected ??= "placement rejected";
                 Plugin.Debug(
-                    $"Storage {Id}: build refused piece={((UnityEngine.Object)_piece).name} " +
+                    $"Storage {Id}: build refused piece={_piece.name} " +
                     $"reason={Rejected} status={PaymentGameAccess.PlacementStatus(Player)}.");
                 return;
             }

@@ -86,11 +86,11 @@ internal static class ContainerAccessService
         if (operation == null) return;
         try
         {
-            if (operation.InvalidReason() is string invalid) { Finish((StorageFinishReason)invalid); return; }
-            foreach (var hold in operation.Holds) if (!hold.Valid()) { Finish((StorageFinishReason)"held chest changed"); return; }
+            if (operation.InvalidReason() is string invalid) { Finish(invalid); return; }
+            foreach (var hold in operation.Holds) if (!hold.Valid()) { Finish("held chest changed"); return; }
             operation.Step();
         }
-        catch (Exception ex) { Plugin.Log.LogError($"Storage {operation.Id}: {ex.GetType().Name}: {ex.Message}"); Finish((StorageFinishReason)(ex is StorageAbort a ? a.Message : "exception")); }
+        catch (Exception ex) { Plugin.Log.LogError($"Storage {operation.Id}: {ex.GetType().Name}: {ex.Message}"); Finish(ex is StorageAbort a ? a.Message : "exception"); }
     }
     internal static void Finish(StorageFinishReason reason)
     {
@@ -107,7 +107,7 @@ internal static class ContainerAccessService
     }
     internal static void Reset(string reason)
     {
-        Finish((StorageFinishReason)reason);
+        Finish(reason);
         ++SessionEpoch;
         StorageReadinessMonitor.Reset(reason, true);
         PaymentOperation.RetryRecovery();
@@ -179,7 +179,7 @@ internal static class ContainerAccessService
         }
         var player = Player.m_localPlayer;
         if (player == null) return false;
-        if (OwnHold(chest) || Current?.WaitingChest == chest) Finish((StorageFinishReason)"manual open");
+        if (OwnHold(chest) || Current?.WaitingChest == chest) Finish("manual open");
         channel.ManualPlayer = player; channel.ManualUntil = Now + 2d; channel.Waiting = null;
         var owner = view.GetZDO().GetOwner();
         if (!view.IsOwner() && owner != 0L && (!channel.Live || channel.Owner != owner)) { channel.Request(Now, owner); Send(view, owner, player.GetPlayerID()); }

@@ -307,8 +307,7 @@ namespace LocalCraftFromStoragePrime
                 float distance = (container.transform.position - origin).sqrMagnitude;
                 if (distance > limit) continue;
 
-                ZNetView view;
-                if (!ContainerEligibility.Check(player, container, settings, out view, onRejected)) continue;
+                if (!ContainerEligibility.Check(player, container, settings, out _, onRejected)) continue;
 
                 results.Add(new NearbyContainer(container, distance));
             }

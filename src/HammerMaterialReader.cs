@@ -91,8 +91,7 @@ internal static class HammerMaterialReader
             Inventory inventory = ContainerApi.LoadInventory( container );
             if( inventory == null )
                 continue;
-            var source = new ContainerMaterialSource( inventory, settings );
-            source.AddBuildTotals( totals, settings );
+            new ContainerMaterialSource( inventory, settings ).AddBuildTotals( totals, settings );
         }
         return HammerMaterialSnapshot.FromTotals( totals, sampleTime );
     }

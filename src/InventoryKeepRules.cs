@@ -20,7 +20,7 @@ namespace LocalCraftFromStoragePrime
         internal static int SendableAmount(int stack, long usableTotal, long floor)
         {
             long usable = usableTotal > Math.Max(0L, floor) ? usableTotal - Math.Max(0L, floor) : 0L;
-            return (int)Math.Min((long)Math.Max(0, stack), usable);
+            return (int)Math.Min(Math.Max(0, stack), usable);
         }
     }
 

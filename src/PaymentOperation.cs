@@ -55,8 +55,7 @@ abstract internal class PaymentOperation : StorageOperation
     {
         var reason = base.InvalidReason();
         if (reason != null) return reason;
-        var stationMoved = StationMoved();
-        return stationMoved || BuildActionRules.IsPlayerDisplaced(
+        return StationMoved() || BuildActionRules.IsPlayerDisplaced(
             (Player.transform.position - Context.Origin).sqrMagnitude,
             Context.FeatureDistance(Settings))
             ? "origin changed"

@@ -29,7 +29,7 @@ internal static class PerformanceDiagnostics
     }
     internal static double ElapsedMs(long start)
     {
-        try { return (double)(Stopwatch.GetTimestamp() - start) * 1000.0 / Stopwatch.Frequency; }
+        try { return (Stopwatch.GetTimestamp() - start) * 1000.0 / Stopwatch.Frequency; }
         catch (Exception) { return 0.0; }
     }
 
@@ -362,7 +362,7 @@ internal static class StorageReadinessMonitor
         _teleporting = teleporting; _visible = visible;
         long probeStart = Stopwatch.GetTimestamp();
         Current = StorageReadinessProbe.Capture(new GameStorageReadinessSource(_origin, Plugin.Settings, StorageTrace.Enabled), Plugin.Settings.DepositRange);
-        double probeMs = (double)(Stopwatch.GetTimestamp() - probeStart) * 1000.0 / Stopwatch.Frequency;
+        double probeMs = (Stopwatch.GetTimestamp() - probeStart) * 1000.0 / Stopwatch.Frequency;
         if (!StorageTrace.Enabled) return;
         StorageTrace.RecordProbe(probeMs);
         string summary = string.Format(

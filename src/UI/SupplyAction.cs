@@ -12,7 +12,7 @@ static class SupplyAction
     internal static bool InSwitch;
     static bool _foundryInspected;
     internal static readonly SupplyMessageGate Messages = new();
-    internal static bool Active(Player player, bool feature) => feature && Plugin.Settings.Enabled && (UnityEngine.Object)player == (UnityEngine.Object)Player.m_localPlayer;
+    internal static bool Active(Player player, bool feature) => feature && Plugin.Settings.Enabled && player == Player.m_localPlayer;
     internal static bool TryStart(Player player, SupplyTarget target, Vector3 origin, out bool added)
     {
         added = false;
@@ -35,31 +35,31 @@ static class SupplyAction
     internal static bool ReachesRefill(Fireplace station, bool hold, bool alt, out float fuel)
     {
         fuel = 0f;
-        if ((UnityEngine.Object)station == (UnityEngine.Object)null || !station.m_canRefill || station.m_infiniteFuel) return false;
+        if (station == null || !station.m_canRefill || station.m_infiniteFuel) return false;
         var view = SupplyTarget.View(station);
-        if ((UnityEngine.Object)view == (UnityEngine.Object)null) return false;
+        if (view == null) return false;
         fuel = view.GetZDO().GetFloat(ZDOVars.s_fuel, 0f);
         return !station.m_canTurnOff || hold || alt || !(fuel > 0f);
     }
     internal static bool CanReceive(Fireplace station)
     {
-        if ((UnityEngine.Object)station == (UnityEngine.Object)null || !station.m_canRefill || station.m_infiniteFuel) return false;
+        if (station == null || !station.m_canRefill || station.m_infiniteFuel) return false;
         var view = SupplyTarget.View(station);
-        return (UnityEngine.Object)view != (UnityEngine.Object)null && Mathf.CeilToInt(view.GetZDO().GetFloat(ZDOVars.s_fuel, 0f)) < station.m_maxFuel;
+        return view != null && Mathf.CeilToInt(view.GetZDO().GetFloat(ZDOVars.s_fuel, 0f)) < station.m_maxFuel;
     }
     internal static bool SmelterFuelRoom(Smelter station)
     {
-        var view = (UnityEngine.Object)station == (UnityEngine.Object)null ? null : SupplyTarget.View(station);
-        return (UnityEngine.Object)view != (UnityEngine.Object)null && !(view.GetZDO().GetFloat(ZDOVars.s_fuel, 0f) > station.m_maxFuel - 1);
+        var view = station == null ? null : SupplyTarget.View(station);
+        return view != null && !(view.GetZDO().GetFloat(ZDOVars.s_fuel, 0f) > station.m_maxFuel - 1);
     }
     internal static bool SmelterOreRoom(Smelter station)
     {
-        var view = (UnityEngine.Object)station == (UnityEngine.Object)null ? null : SupplyTarget.View(station);
-        return (UnityEngine.Object)view != (UnityEngine.Object)null && view.GetZDO().GetInt(ZDOVars.s_queued, 0) < station.m_maxOre;
+        var view = station == null ? null : SupplyTarget.View(station);
+        return view != null && view.GetZDO().GetInt(ZDOVars.s_queued, 0) < station.m_maxOre;
     }
     static string? ConversionName(ItemDrop item)
     {
-        return (UnityEngine.Object)item != (UnityEngine.Object)null ? item.m_itemData?.m_shared?.m_name : null;
+        return item != null ? item.m_itemData?.m_shared?.m_name : null;
     }
     internal static bool Supplies(Smelter.ItemConversion conversion, RuntimeSettings settings)
         => SupplyRouting.Owns(SupplyRouting.Route(ConversionName(conversion?.m_from), ConversionName(conversion?.m_to)), settings);
@@ -86,15 +86,15 @@ static class SupplyAction
     static void DiagnoseCore(Smelter station)
     {
         var view = station.GetComponent<ZNetView>();
-        if ((UnityEngine.Object)view == (UnityEngine.Object)null) view = station.GetComponentInParent<ZNetView>();
-        var root = (UnityEngine.Object)view != (UnityEngine.Object)null ? view.transform : station.transform;
+        if (view == null) view = station.GetComponentInParent<ZNetView>();
+        var root = view != null ? view.transform : station.transform;
         var prefab = Utils.GetPrefabName(root.gameObject);
         DiagnoseStation(station, prefab, root);
         if (_foundryInspected) return;
         var scene = ZNetScene.instance;
-        if ((UnityEngine.Object)scene == (UnityEngine.Object)null) { Diagnostic("Refuel prefab lookup: piece_FrostFoundry | scene unavailable; unconfirmed.", "lookup", "piece_FrostFoundry", "no-scene"); return; }
+        if (scene == null) { Diagnostic("Refuel prefab lookup: piece_FrostFoundry | scene unavailable; unconfirmed.", "lookup", "piece_FrostFoundry", "no-scene"); return; }
         var foundry = scene.GetPrefab("piece_FrostFoundry");
-        if ((UnityEngine.Object)foundry == (UnityEngine.Object)null) { Diagnostic("Refuel prefab lookup: piece_FrostFoundry | prefab missing; unconfirmed.", "lookup", "piece_FrostFoundry", "missing"); return; }
+        if (foundry == null) { Diagnostic("Refuel prefab lookup: piece_FrostFoundry | prefab missing; unconfirmed.", "lookup", "piece_FrostFoundry", "missing"); return; }
         var smelters = foundry.GetComponentsInChildren<Smelter>(true);
         var cooking = foundry.GetComponentsInChildren<CookingStation>(true);
         Diagnostic($"Refuel prefab lookup: piece_FrostFoundry | prefab found; Smelter components={smelters.Length}; CookingStation components={cooking.Length}.", "lookup", "piece_FrostFoundry", smelters.Length.ToString(), cooking.Length.ToString());
@@ -105,8 +105,8 @@ static class SupplyAction
     {
         var path = ComponentIdentity(station, root);
         var fuel = ConversionName(station.m_fuelItem);
-        var fuelSwitch = station.m_addWoodSwitch != (UnityEngine.Object)null;
-        var oreSwitch = station.m_addOreSwitch != (UnityEngine.Object)null;
+        var fuelSwitch = station.m_addWoodSwitch != null;
+        var oreSwitch = station.m_addOreSwitch != null;
         var conversions = station.m_conversion?.Count ?? 0;
         Diagnostic($"Refuel station: {prefab} | {path} | fuel capacity={station.m_maxFuel}; fuel={(fuel == null ? "<none>" : RawName(fuel))}; fuel switch={fuelSwitch}; input switch={oreSwitch}; conversions={conversions}.", "summary", prefab, path, station.m_maxFuel.ToString(), fuel, fuelSwitch.ToString(), oreSwitch.ToString(), conversions.ToString());
         if (station.m_conversion == null) return;
@@ -122,7 +122,7 @@ static class SupplyAction
     static string ComponentIdentity(Smelter station, Transform root)
     {
         var stack = new Stack<int>();
-        for (var parent = station.transform; (UnityEngine.Object)parent != (UnityEngine.Object)root && (UnityEngine.Object)parent != (UnityEngine.Object)null; parent = parent.parent) stack.Push(parent.GetSiblingIndex());
+        for (var parent = station.transform; parent != root && parent != null; parent = parent.parent) stack.Push(parent.GetSiblingIndex());
         var all = station.GetComponents<Smelter>();
         var index = Array.IndexOf(all, station);
         return $"./{string.Join("/", stack)}:Smelter[{index}]";
@@ -149,8 +149,8 @@ static class FireplaceInteractSupplyPatch
     static bool Prefix(Fireplace __instance, Humanoid user, bool hold, bool alt, ref bool __result)
     {
         var player = user as Player;
-        if ((object)player == null || (UnityEngine.Object)player != (UnityEngine.Object)Player.m_localPlayer) return true;
-        SupplyAction.Messages.Observe(((UnityEngine.Object)__instance).GetInstanceID(), hold);
+        if ((object)player == null || player != Player.m_localPlayer) return true;
+        SupplyAction.Messages.Observe(__instance.GetInstanceID(), hold);
         if (!SupplyAction.Active(player, Plugin.Settings.FireplaceFuelFromStorage)) return true;
         try
         {
@@ -164,7 +164,7 @@ static class FireplaceInteractSupplyPatch
                 __result = false;
                 return false;
             }
-            SupplyAction.TryStart(player, new FireplaceSupply(__instance, name), ((UnityEngine.Component)__instance).transform.position, out bool added);
+            SupplyAction.TryStart(player, new FireplaceSupply(__instance, name), __instance.transform.position, out bool added);
             __result = added;
             return false;
         }
@@ -178,8 +178,8 @@ static class SwitchInteractSupplyPatch
     static void Prefix(Switch __instance, Humanoid character, bool hold)
     {
         SupplyAction.InSwitch = true;
-        if ((UnityEngine.Object)character == (UnityEngine.Object)Player.m_localPlayer)
-            SupplyAction.Messages.Observe(((UnityEngine.Object)__instance).GetInstanceID(), hold);
+        if (character == Player.m_localPlayer)
+            SupplyAction.Messages.Observe(__instance.GetInstanceID(), hold);
     }
 
     static void Finalizer() => SupplyAction.InSwitch = false;
@@ -196,7 +196,7 @@ static class SmelterAddFuelSupplyPatch
             SupplyAction.Diagnose(__instance);
             var name = SupplyAction.FuelName(__instance.m_fuelItem);
             if (name == null || !SupplyAction.SmelterFuelRoom(__instance) || SupplyAction.Carries(player, name)) return true;
-            SupplyAction.TryStart(player, new SmelterFuelSupply(__instance, name), ((UnityEngine.Component)__instance).transform.position, out bool added);
+            SupplyAction.TryStart(player, new SmelterFuelSupply(__instance, name), __instance.transform.position, out bool added);
             __result = added;
             return false;
         }
@@ -216,7 +216,7 @@ static class CookingStationAddFuelSupplyPatch
             if (name == null) return true;
             var target = new CookingStationFuelSupply(__instance, name);
             if (!target.CanReceive() || SupplyAction.Carries(player, name)) return true;
-            SupplyAction.TryStart(player, target, ((UnityEngine.Component)__instance).transform.position, out bool added);
+            SupplyAction.TryStart(player, target, __instance.transform.position, out bool added);
             __result = added;
             return false;
         }
@@ -234,7 +234,7 @@ static class SmelterAddOreSupplyPatch
         try
         {
             SupplyAction.Diagnose(__instance);
-            if (!SupplyAction.SuppliesAny(__instance, settings) || (UnityEngine.Object)SupplyTarget.View(__instance) == (UnityEngine.Object)null)
+            if (!SupplyAction.SuppliesAny(__instance, settings) || SupplyTarget.View(__instance) == null)
                 return true;
             using (MaterialLinkScope.Enter(null))
             {
@@ -247,7 +247,7 @@ static class SmelterAddOreSupplyPatch
                 __result = false;
                 return false;
             }
-            SupplyAction.TryStart(player, new SmelterOreSupply(__instance), ((UnityEngine.Component)__instance).transform.position, out bool added);
+            SupplyAction.TryStart(player, new SmelterOreSupply(__instance), __instance.transform.position, out bool added);
             __result = added;
             return false;
         }

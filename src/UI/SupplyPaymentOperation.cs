@@ -72,8 +72,8 @@ sealed class SupplyPaymentOperation : StorageOperation
                 diagnostic += $" item={name} prefab={prefab} amount=1";
                 phase = "resolving-station";
                 var resolvedStation = _target.Station;
-                var resolvedStationView = (UnityEngine.Object)resolvedStation == (UnityEngine.Object)null ? null : SupplyTarget.View(resolvedStation);
-                if ((UnityEngine.Object)resolvedStationView == (UnityEngine.Object)null)
+                var resolvedStationView = resolvedStation == null ? null : SupplyTarget.View(resolvedStation);
+                if (resolvedStationView == null)
                     return (null, "station lost");
                 var claimed = !resolvedStationView.HasOwner();
                 phase = "preparing-owner";
