@@ -51,7 +51,7 @@ internal sealed class BuildPaymentOperation : PaymentOperation {
                     $"ghostPiece={(current != null ? GhostPieceName(current) : "missing")} " +
                     $"expectedPiece={_pieceName ?? "missing"} " +
                     $"distance={Mathf.Sqrt(distance):F4}m angle={angle:F3}deg " +
-                    $"limit={0.1f:F2}m/{1f:F1}deg " +
+                    $"limit={BuildActionRules.PlacementDistanceTolerance:F2}m/{BuildActionRules.PlacementAngleTolerance:F1}deg " +
                     $"from={_position.ToString("F3")} to={(current != null ? current.transform.position.ToString("F3") : "missing")} " +
                     $"status={PaymentGameAccess.PlacementStatus(player)}.");
             }

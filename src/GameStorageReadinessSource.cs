@@ -49,7 +49,7 @@ namespace LocalCraftFromStoragePrime
                     simulation.IsClassic),
                 sectorObjects,
                 null);
-            if (sectorObjects.Count > 20000)
+            if (sectorObjects.Count > StorageReadinessProbe.MaxRecords)
                 throw new InvalidOperationException("sector record limit");
 
             foreach (var record in sectorObjects)

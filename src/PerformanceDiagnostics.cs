@@ -200,12 +200,12 @@ internal static class PerformanceDiagnostics
         if (frameMs < 0.0) frameMs = 0.0;
         Counters.TickFrame(frameMs, hadEnum);
         PreparationTrace.Tick(Time.frameCount, frameMs);
-        if (frameMs > 50.0)
+        if (frameMs > PerformanceCounters.SpikeThresholdMs)
             Plugin.Log.LogInfo(string.Format(
                 "[PerfDiag] slow frame {0:0.0}ms enum={1}.",
                 frameMs, hadEnum ? "yes" : "no"));
         double elapsed = now - _windowStart;
-        if (elapsed >= 5.0)
+        if (elapsed >= PerformanceCounters.WindowSeconds)
         {
             int gc0 = GC.CollectionCount(0);
             int gc1 = GC.CollectionCount(1);
@@ -492,7 +492,7 @@ internal static class StorageTrace
                 _capture = Guid.NewGuid().ToString("N"); _started = ContainerAccessService.Now;
                 _budget = new StorageTraceBudget(); _importantBudget = new StorageTraceBudget();
                 ProbeCount = 0; MaxProbeMs = _probeTotalMs = 0.0;
-                Event("capture-start", string.Format("utc={0:O} version={1} build={2} knownRecordsAreNotServerTotals=true", DateTime.UtcNow, "1.3.0", typeof(Plugin).Assembly.ManifestModule.ModuleVersionId));
+                Event("capture-start", string.Format("utc={0:O} version={1} build={2} knownRecordsAreNotServerTotals=true", DateTime.UtcNow, Plugin.PluginVersion, typeof(Plugin).Assembly.ManifestModule.ModuleVersionId));
             }
             else if (!Enabled) Stop("disabled");
         }

@@ -88,7 +88,7 @@ namespace LocalCraftFromStoragePrime
                 "Storage search distance in meters from the player when refueling." + DistanceWarning,
                 new RadiusRange("Refuel from Storage Distance")));
             _depositEnabled = _config.Bind("05 - Store Nearby", "Enabled", RuntimeSettings.DefaultDepositEnabled, "Show the \"Store Nearby\" button in the player inventory.");
-            _depositButtonLabel = _config.Bind("05 - Store Nearby", "ButtonLabel", "Store Nearby", string.Format(System.Globalization.CultureInfo.InvariantCulture, "Set the \"Store Nearby\" button text (up to {0} characters). Leave it blank for a square button with no text.", 32));
+            _depositButtonLabel = _config.Bind("05 - Store Nearby", "ButtonLabel", "Store Nearby", string.Format(System.Globalization.CultureInfo.InvariantCulture, "Set the \"Store Nearby\" button text (up to {0} characters). Leave it blank for a square button with no text.", DepositLabel.MaxLength));
             _depositRange = _config.Bind("05 - Store Nearby", "Distance", 64f, new ConfigDescription(
                 "Search distance in meters from the player when using Store Nearby." + DistanceWarning,
                 new RadiusRange("Store Nearby Distance")));
@@ -102,9 +102,9 @@ namespace LocalCraftFromStoragePrime
                 "AlwaysSend",
                 "",
                 "Send these items or categories to nearby storage containers when using Store Nearby, even if normally kept. Example: food, gear. AlwaysKeep takes priority over AlwaysSend. Equipped items, kept inventory rows, quest items, and kept portal materials stay in your inventory." + KeepSendAdditions);
-            _keepInventoryRows = _config.Bind("05 - Store Nearby", "KeepInventoryRows", RuntimeSettings.DefaultKeepInventoryRows, new ConfigDescription("Keep items in the top row plus this many additional inventory rows when using Store Nearby.", new AcceptableValueRange<int>(0, 100)));
-            _keepPortalMaterials = _config.Bind("05 - Store Nearby", "KeepPortalMaterials", RuntimeSettings.DefaultKeepPortalMaterials, new ConfigDescription("Keep materials for one workbench plus the selected number of wooden portals when using Store Nearby.", new AcceptableValueRange<int>(0, 100)));
-            _keepStonePortalMaterials = _config.Bind("05 - Store Nearby", "KeepStonePortalMaterials", RuntimeSettings.DefaultKeepStonePortalMaterials, new ConfigDescription("Keep materials for the selected number of stone portals plus one workbench and one stonecutter. Both portal keeps share one workbench.", new AcceptableValueRange<int>(0, 100)));
+            _keepInventoryRows = _config.Bind("05 - Store Nearby", "KeepInventoryRows", RuntimeSettings.DefaultKeepInventoryRows, new ConfigDescription("Keep items in the top row plus this many additional inventory rows when using Store Nearby.", new AcceptableValueRange<int>(0, InventoryKeepRules.MaxInventoryRows)));
+            _keepPortalMaterials = _config.Bind("05 - Store Nearby", "KeepPortalMaterials", RuntimeSettings.DefaultKeepPortalMaterials, new ConfigDescription("Keep materials for one workbench plus the selected number of wooden portals when using Store Nearby.", new AcceptableValueRange<int>(0, InventoryKeepRules.MaxPortalMaterials)));
+            _keepStonePortalMaterials = _config.Bind("05 - Store Nearby", "KeepStonePortalMaterials", RuntimeSettings.DefaultKeepStonePortalMaterials, new ConfigDescription("Keep materials for the selected number of stone portals plus one workbench and one stonecutter. Both portal keeps share one workbench.", new AcceptableValueRange<int>(0, InventoryKeepRules.MaxPortalMaterials)));
             _depositFeedback = _config.Bind("05 - Store Nearby", "FailureMessages", RuntimeSettings.DefaultDepositFeedback, "Explain why a Store Nearby click was unsuccessful.");
             _showMaterialQuantities = _config.Bind(
                 DiagnosticsSection,

@@ -50,9 +50,9 @@ namespace LocalCraftFromStoragePrime
             ShowMaterialQuantities = showMaterialQuantities;
             WaitForNearbyContainers = waitForNearbyContainers;
             UseContainerMarkers = useContainerMarkers;
-            KeepPortalMaterials = InventoryKeepRules.NormalizeCount(keepPortalMaterials, 100);
-            KeepStonePortalMaterials = InventoryKeepRules.NormalizeCount(keepStonePortalMaterials, 100);
-            KeepInventoryRows = InventoryKeepRules.NormalizeCount(keepInventoryRows, 100);
+            KeepPortalMaterials = InventoryKeepRules.NormalizeCount(keepPortalMaterials, InventoryKeepRules.MaxPortalMaterials);
+            KeepStonePortalMaterials = InventoryKeepRules.NormalizeCount(keepStonePortalMaterials, InventoryKeepRules.MaxPortalMaterials);
+            KeepInventoryRows = InventoryKeepRules.NormalizeCount(keepInventoryRows, InventoryKeepRules.MaxInventoryRows);
             Enabled = enabled;
             CraftingFromStorage = craftingFromStorage;
             BuildingFromStorage = buildingFromStorage;
